@@ -12,7 +12,7 @@ public class ProfileInfoComponent : TemplatedControl
     /// be mutated.
     /// </summary>
     public static readonly StyledProperty<IEnumerable<ProfileInfoItem>> ProfileInfoItemsProperty =
-        AvaloniaProperty.Register<ProfileUserControl, IEnumerable<ProfileInfoItem>>(nameof(ProfileInfoItems),
+        AvaloniaProperty.Register<ProfileInfoComponent, IEnumerable<ProfileInfoItem>>(nameof(ProfileInfoItems),
             new List<ProfileInfoItem>());
 
     public IEnumerable<ProfileInfoItem> ProfileInfoItems

@@ -15,7 +15,7 @@ using Sentry;
 
 namespace Gml.Launcher.Views.Pages;
 
-public class SettingsPageView : ReactiveUserControl<SettingsPageViewModel>
+public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewModel>
 {
     public SettingsPageView()
     {

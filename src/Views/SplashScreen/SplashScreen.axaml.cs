@@ -3,10 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.ReactiveUI;
 using Gml.Launcher.Configs;
-using Gml.Launcher.Localization;
-using Gml.Launcher.Localization.Keys;
 using Gml.Launcher.ViewModels;
-using Gml.Launcher.Views.Screens.Main;
 
 namespace  Gml.Launcher.Views.SplashScreen;
 

@@ -1,0 +1,10 @@
+namespace Gml.Launcher.Core.Services;
+
+public enum LauncherAuthStep
+{
+    Unavailable,
+    InvalidCredentials,
+    PasswordOnly,
+    CodeRequired,
+    SetupRequired
+}

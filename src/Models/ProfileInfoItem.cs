@@ -1,0 +1,3 @@
+namespace Gml.Launcher.Models;
+
+public sealed record ProfileInfoItem(string Name, string? Value);

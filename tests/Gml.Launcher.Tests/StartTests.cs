@@ -1,0 +1,51 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.ReactiveUI;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Gml.Launcher.Core.Helpers;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.Base;
+using Gml.Launcher.Views.Pages;
+using Gml.Launcher.Views.SplashScreen;
+
+namespace Gml.Launcher.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public async Task MainWindowOpensOnTheLoginPage()
+    {
+        using var launcher = new Launcher();
+        var window = new SplashScreen().GetMainWindow();
+        window.Show();
+        var host = window.GetVisualDescendants().OfType<RoutedViewHost>().Single();
+        for (var i = 0; i < 200 && host.Content is null; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+
+        Assert.IsType<LoginPageView>(host.Content);
+        window.Close();
+    }
+
+    private class ThingViewModel : ViewModelBase;
+
+    [Fact]
+    public void ViewLocatorMapsViewModelNamesToViews()
+    {
+        var locator = new ViewLocator();
+        Assert.True(locator.Match(new ThingViewModel()));
+        Assert.False(locator.Match("text"));
+        Assert.Equal("Data is null", Assert.IsType<TextBlock>(locator.Build(null)).Text);
+        Assert.Equal("Not Found: Gml.Launcher.Tests.StartTests+ThingView",
+            Assert.IsType<TextBlock>(locator.Build(new ThingViewModel())).Text);
+    }
+
+    [Fact]
+    public void AppViewLocatorRefusesAnUnmappedViewModel()
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => new AppViewLocator().ResolveView(new ThingViewModel()));
+    }
+}
