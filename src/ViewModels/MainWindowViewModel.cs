@@ -1,12 +1,14 @@
 using System.Reactive;
 using System.Reactive.Subjects;
 using GamerVII.Notification.Avalonia;
+using Gml.Client;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
+using Sentry;
 using Splat;
 
 namespace Gml.Launcher.ViewModels;
@@ -15,6 +17,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 {
     private readonly IStorageService _storageService;
     private readonly IGmlClientManager _manager;
+    private readonly IBackendChecker _backendChecker;
 
     public MainWindowViewModel(IStorageService? storageService, IGmlClientManager? manager, IBackendChecker? backendChecker)
     {
@@ -22,7 +25,9 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             ?? throw new ServiceNotFoundException(typeof(IStorageService));
         _manager = manager ?? Locator.Current.GetService<IGmlClientManager>()
             ?? throw new ServiceNotFoundException(typeof(IGmlClientManager));
-        Router.Navigate.Execute(new LoginPageViewModel(this, OnClosed));
+        _backendChecker = backendChecker ?? Locator.Current.GetService<IBackendChecker>()
+            ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
+        Starting = OpenStartPageAsync();
     }
 
     public RoutingState Router { get; } = new();
@@ -33,4 +38,28 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     /// Fires when the main window closes.
     /// </summary>
     public Subject<Unit> OnClosed { get; } = new();
+
+    internal Task Starting { get; }
+
+    /// <summary>
+    /// A stored user whose token the backend still accepts opens the overview; otherwise the login page opens.
+    /// </summary>
+    private async Task OpenStartPageAsync()
+    {
+        ILauncherUser? user = null;
+        try
+        {
+            var stored = await _storageService.GetAsync<LauncherUser>("UserInfo");
+            if (stored is not null && !_backendChecker.IsOffline)
+                user = await _manager.GetSession(stored.AccessToken);
+        }
+        catch (Exception exception)
+        {
+            SentrySdk.CaptureException(exception);
+        }
+
+        Router.NavigateAndReset.Execute(user is null
+            ? new LoginPageViewModel(this, OnClosed)
+            : new OverviewPageViewModel(this, user, OnClosed)).Subscribe();
+    }
 }

@@ -32,7 +32,7 @@ public class StartTests
 
     private class ThingViewModel : ViewModelBase;
 
-    [Fact]
+    [AvaloniaFact]
     public void ViewLocatorMapsViewModelNamesToViews()
     {
         var locator = new ViewLocator();

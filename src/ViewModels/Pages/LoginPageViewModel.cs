@@ -1,5 +1,4 @@
 using System.Reactive;
-using System.Windows.Input;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
@@ -37,7 +36,7 @@ public class LoginPageViewModel : PageViewModelBase
         LoginCommand = ReactiveCommand.CreateFromTask(LoginAsync);
         Verify2FaCommand = ReactiveCommand.CreateFromTask(VerifyTwoFactorAsync);
         CancelTwoFactorCommand = ReactiveCommand.Create(CancelTwoFactor);
-        OpenTwoFactorSetupCommand = ReactiveCommand.Create(() => OpenLinkCommand.Execute(TwoFactorSetupUrl).Subscribe());
+        OpenTwoFactorSetupCommand = ReactiveCommand.CreateFromObservable(() => OpenLinkCommand.Execute(TwoFactorSetupUrl));
     }
 
     [Reactive] public string Login { get; set; } = string.Empty;
@@ -53,10 +52,10 @@ public class LoginPageViewModel : PageViewModelBase
     [Reactive] public string TwoFactorDescription { get; set; } = string.Empty;
     [Reactive] public string TwoFactorCode { get; set; } = string.Empty;
     [Reactive] public string? TwoFactorError { get; set; }
-    public ICommand LoginCommand { get; }
-    public ICommand Verify2FaCommand { get; }
-    public ICommand CancelTwoFactorCommand { get; }
-    public ICommand OpenTwoFactorSetupCommand { get; }
+    public ReactiveCommand<Unit, Unit> LoginCommand { get; }
+    public ReactiveCommand<Unit, Unit> Verify2FaCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelTwoFactorCommand { get; }
+    public ReactiveCommand<Unit, Unit> OpenTwoFactorSetupCommand { get; }
 
     private async Task LoginAsync()
     {

@@ -1,6 +1,5 @@
 using System.Reactive;
 using System.Reactive.Linq;
-using System.Windows.Input;
 using Gml.Client.Interfaces;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
@@ -34,11 +33,11 @@ public class OverviewPageViewModel : PageViewModelBase
             ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
         BackendIsActive = !backendChecker.IsOffline;
 
-        HomeCommand = ReactiveCommand.Create(() => ListViewModel.SelectedProfile = null);
-        GoProfileCommand = ReactiveCommand.Create(() => HostScreen.Router.Navigate.Execute(
-            new ProfilePageViewModel(HostScreen, User, _manager, LocalizationService)).Subscribe());
-        GoSettingsCommand = ReactiveCommand.Create(() => HostScreen.Router.Navigate.Execute(
-            new SettingsPageViewModel(HostScreen, LocalizationService)).Subscribe());
+        HomeCommand = ReactiveCommand.Create(() => { ListViewModel.SelectedProfile = null; });
+        GoProfileCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(
+            new ProfilePageViewModel(HostScreen, User, _manager, LocalizationService)));
+        GoSettingsCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(
+            new SettingsPageViewModel(HostScreen, LocalizationService)));
         LogoutCommand = ReactiveCommand.CreateFromTask(LogoutAsync);
         PlayCommand = ReactiveCommand.Create(() => { });
         ReinstallCommand = ReactiveCommand.Create(() => { });
@@ -65,15 +64,15 @@ public class OverviewPageViewModel : PageViewModelBase
     [Reactive] public string? QueueServerText { get; set; }
     [Reactive] public string? QueueConnectionText { get; set; }
     [Reactive] public string? QueuePositionWarning { get; set; }
-    public ICommand HomeCommand { get; }
-    public ICommand GoProfileCommand { get; }
-    public ICommand GoSettingsCommand { get; }
-    public ICommand GoModsCommand { get; }
-    public ICommand LogoutCommand { get; }
-    public ICommand PlayCommand { get; }
-    public ICommand ReinstallCommand { get; }
-    public ICommand RemoveCommand { get; }
-    public ICommand CancelQueueCommand { get; }
+    public ReactiveCommand<Unit, Unit> HomeCommand { get; }
+    public ReactiveCommand<Unit, IRoutableViewModel> GoProfileCommand { get; }
+    public ReactiveCommand<Unit, IRoutableViewModel> GoSettingsCommand { get; }
+    public ReactiveCommand<Unit, Unit> GoModsCommand { get; }
+    public ReactiveCommand<Unit, Unit> LogoutCommand { get; }
+    public ReactiveCommand<Unit, Unit> PlayCommand { get; }
+    public ReactiveCommand<Unit, Unit> ReinstallCommand { get; }
+    public ReactiveCommand<Unit, Unit> RemoveCommand { get; }
+    public ReactiveCommand<Unit, Unit> CancelQueueCommand { get; }
     internal Task Loading { get; }
 
     private async Task LoadProfilesAsync()
