@@ -27,6 +27,9 @@ public class StartTests
         }
 
         Assert.IsType<LoginPageView>(host.Content);
+        ((PageViewModelBase)((LoginPageView)host.Content).ViewModel!).ShowError("Error", "Проверка");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Проверка");
         window.Close();
     }
 
