@@ -54,11 +54,14 @@ public static class StandInServer
                     })
                 })
                 : Results.NotFound()));
-        app.MapGet("/api/v1/files/{name}/{**path}", (HttpRequest request, string name, string path) =>
-            Authorized(state, request, _ =>
+        app.MapGet("/api/v1/files/{name}/{**path}", async (HttpRequest request, string name, string path) =>
+        {
+            await Task.Delay(state.Data.FileDelayMilliseconds, request.HttpContext.RequestAborted);
+            return Authorized(state, request, _ =>
                 Profile(state, name)?.Files.FirstOrDefault(file => file.Path == path) is { } file
                     ? Results.File(Path.Combine(state.DataFolder, file.Source), "application/octet-stream")
-                    : Results.NotFound()));
+                    : Results.NotFound());
+        });
         app.MapGet("/api/v1/images/{file}", (string file) =>
         {
             var path = Path.Combine(state.DataFolder, "images", Path.GetFileName(file));

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reactive;
 using System.Windows.Input;
+using Avalonia.Threading;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
@@ -32,11 +33,13 @@ public class PageViewModelBase : ViewModelBase, IRoutableViewModel
 
     private void Show(string color, string title, string text)
     {
+        // Messages are made on the UI thread, so a page may show one from any thread.
         if (HostScreen is MainWindowViewModel main)
-            main.Manager.CreateMessage(true, color, LocalizationService.GetString(title), text)
+            Dispatcher.UIThread.Post(() => main.Manager
+                .CreateMessage(true, color, LocalizationService.GetString(title), text)
                 .Dismiss()
                 .WithDelay(TimeSpan.FromSeconds(3))
-                .Queue();
+                .Queue());
     }
 
     private void OpenLink(string url)

@@ -1,8 +1,15 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Reactive;
 using System.Reactive.Linq;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using Gml.Client.Interfaces;
+using Gml.Dto.Profile;
 using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
+using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.ViewModels.Components;
 using ReactiveUI;
@@ -18,6 +25,9 @@ public class OverviewPageViewModel : PageViewModelBase
     private readonly IObservable<Unit> _onClosed;
     private readonly IGmlClientManager _manager;
     private readonly IStorageService _storageService;
+    private readonly GameProcessManager _processManager = new();
+    private CancellationTokenSource? _launch;
+    private Process? _gameProcess;
 
     public OverviewPageViewModel(MainWindowViewModel mainViewModel, ILauncherUser user, IObservable<Unit> onClosed,
         ILocalizationService? localizationService = null) : base(mainViewModel, localizationService)
@@ -38,12 +48,30 @@ public class OverviewPageViewModel : PageViewModelBase
             new ProfilePageViewModel(HostScreen, User, _manager, LocalizationService)));
         GoSettingsCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(
             new SettingsPageViewModel(HostScreen, LocalizationService)));
+        GoModsCommand = ReactiveCommand.CreateFromTask(async () =>
+        {
+            if (ListViewModel.SelectedProfile is { } profile)
+                await HostScreen.Router.Navigate.Execute(new ModsPageViewModel(HostScreen,
+                    Path.Combine(await GameDirectoryAsync(profile), "mods"), LocalizationService));
+        });
         LogoutCommand = ReactiveCommand.CreateFromTask(LogoutAsync);
-        PlayCommand = ReactiveCommand.Create(() => { });
-        ReinstallCommand = ReactiveCommand.Create(() => { });
-        RemoveCommand = ReactiveCommand.Create(() => { });
-        GoModsCommand = ReactiveCommand.Create(() => { });
-        CancelQueueCommand = ReactiveCommand.Create(() => { });
+        PlayCommand = ReactiveCommand.CreateFromTask(() => RunAsync(LaunchAsync));
+        ReinstallCommand = ReactiveCommand.CreateFromTask(() => RunAsync(async (profile, directory, token) =>
+        {
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            await DownloadAsync(profile, directory, token);
+        }));
+        RemoveCommand = ReactiveCommand.CreateFromTask(async () =>
+        {
+            if (ListViewModel.SelectedProfile is not { } profile) return;
+            var directory = await GameDirectoryAsync(profile);
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            await UpdateModsButtonAsync();
+        });
+        CancelQueueCommand = ReactiveCommand.Create(() => _processManager.CancelAndStop(_launch, _gameProcess));
+        onClosed.Subscribe(_ => _processManager.CancelAndStop(_launch, _gameProcess));
+        this.WhenAnyValue(vm => vm.ListViewModel.SelectedProfile).Subscribe(_ => UpdateModsButtonAsync());
+        HostScreen.Router.CurrentViewModel.Where(page => page == this).Subscribe(_ => UpdateModsButtonAsync());
         Loading = LoadProfilesAsync();
     }
 
@@ -93,4 +121,120 @@ public class OverviewPageViewModel : PageViewModelBase
         await _storageService.SetAsync<GmlCore.Interfaces.User.IUser?>("UserInfo", null);
         HostScreen.Router.NavigateAndReset.Execute(new LoginPageViewModel(_mainViewModel, _onClosed)).Subscribe();
     }
+
+    private static Task<SettingsInfo?> SettingsAsync(IStorageService storageService) =>
+        storageService.GetAsync<SettingsInfo>(SettingsInfo.StorageKey);
+
+    private async Task<string> GameDirectoryAsync(ProfileReadDto profile) =>
+        Path.Combine((await SettingsAsync(_storageService) ?? new SettingsInfo()).InstallationFolder, profile.Name);
+
+    private async Task UpdateModsButtonAsync()
+    {
+        var mods = ListViewModel.SelectedProfile is { } profile
+            ? Path.Combine(await GameDirectoryAsync(profile), "mods")
+            : null;
+        IsModsButtonVisible = mods is not null && Directory.Exists(mods) && Directory.EnumerateFiles(mods, "*.jar").Any();
+    }
+
+    /// <summary>
+    /// Runs one launch step for the selected profile with its cancellation; a failure ends it with a notification.
+    /// </summary>
+    private async Task RunAsync(Func<ProfileReadDto, string, CancellationToken, Task> work)
+    {
+        if (ListViewModel.SelectedProfile is not { } profile) return;
+        using var cancellation = _launch = new CancellationTokenSource();
+        IsProcessing = true;
+        try
+        {
+            await work(profile, await GameDirectoryAsync(profile), cancellation.Token);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception)
+        {
+            SentrySdk.CaptureException(exception);
+            ShowError("Error", exception switch
+            {
+                MinecraftException or InvalidDataException => exception.Message,
+                HttpRequestException => "Нет связи с сервером. Попробуйте позже.",
+                _ => "Не удалось подготовить игру: " + exception.Message
+            });
+        }
+        finally
+        {
+            _launch = null;
+            _gameProcess = null;
+            IsProcessing = false;
+            await UpdateModsButtonAsync();
+        }
+    }
+
+    private async Task<ProfileFilesReadDto> DownloadAsync(ProfileReadDto profile, string directory, CancellationToken token)
+    {
+        Headline = "Проверка файлов";
+        Description = profile.DisplayName;
+        LoadingPercentage = 0;
+        LoadingSpeed = null;
+        var files = await _manager.GetProfileFiles(profile.Name, User.AccessToken, token);
+        await _manager.DownloadFiles(directory, profile.Name, files, User.AccessToken,
+            new Progress<DownloadProgress>(progress =>
+            {
+                Headline = "Загрузка файлов";
+                Description = $"{progress.FileName} ({progress.FileNumber}/{progress.FileCount})";
+                LoadingPercentage = progress.Percentage;
+                LoadingSpeed = $"{progress.BytesPerSecond / 1048576.0:0.0} МБ/с";
+            }), token);
+        return files;
+    }
+
+    /// <summary>
+    /// Files, game preparation, then the game: the launcher hides while it runs and comes back when it exits.
+    /// </summary>
+    private async Task LaunchAsync(ProfileReadDto profile, string directory, CancellationToken token)
+    {
+        var settings = await SettingsAsync(_storageService) ?? new SettingsInfo();
+        var files = await DownloadAsync(profile, directory, token);
+        MediaProfilePolicy.ContainsMedia(files.Files.Select(file => file.Path));
+        Headline = "Подготовка игры";
+        Description = profile.DisplayName;
+        await new GameOptionsService().PrepareAsync(directory, settings.LanguageCode, token);
+        await new ManagedClientGuardService().PrepareAsync(directory, token);
+        await new ManagedMenuService().PrepareAsync(directory, token);
+
+        var finished = new TaskCompletionSource();
+        try
+        {
+            _gameProcess = _manager.StartGame(directory, files, User, new GameStartOptions(
+                settings.IsDynamicMemory ? 0 : settings.RamValue, settings.FullScreen, settings.WindowWidth,
+                settings.WindowHeight, []));
+        }
+        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
+        {
+            throw new MinecraftException("Не удалось запустить игру: " + exception.Message);
+        }
+
+        Headline = "Игра запущена";
+        using var tracking = _processManager.Track(_gameProcess, token);
+        using var watch = new GameDisconnectNotificationService().Track(_gameProcess, directory,
+            () => ShowError("Error", "Сервер отключил вас от игры"),
+            () => GameSessionCompletionService.CompleteAsync(() => SetLauncherVisible(true), () => Task.CompletedTask)
+                .ContinueWith(_ => finished.TrySetResult()));
+        SetLauncherVisible(false);
+        await finished.Task;
+    }
+
+    private static void SetLauncherVisible(bool visible) => Dispatcher.UIThread.Post(() =>
+    {
+        if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } window })
+            return;
+        if (!visible)
+        {
+            window.Hide();
+            return;
+        }
+
+        window.Show();
+        window.Activate();
+    });
 }
