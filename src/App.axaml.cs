@@ -51,5 +51,7 @@ public partial class App : Application
         services.RegisterConstant<IBackendChecker>(new BackendChecker());
         services.RegisterConstant(new SiteProfileService(httpClient));
         services.RegisterConstant(new LauncherTwoFactorStepService(httpClient));
+        services.RegisterConstant(new ServerQueueService(httpClient));
+        services.RegisterConstant(new MediaAccessService(httpClient));
     }
 }

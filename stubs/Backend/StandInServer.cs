@@ -82,7 +82,8 @@ public static class StandInServer
             if (server is null) return Results.NotFound();
             lock (state.Queues)
             {
-                foreach (var queue in state.Queues.Values) queue.Leave(user.Login);
+                foreach (var (name, queue) in state.Queues)
+                    if (name != server.Name) queue.Leave(user.Login);
                 if (!state.Queues.TryGetValue(server.Name, out var place)) state.Queues[server.Name] = place = new ServerQueue();
                 place.Join(user, server.Slots);
                 return QueueState(state, user);

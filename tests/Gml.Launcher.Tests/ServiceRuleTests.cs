@@ -12,7 +12,7 @@ namespace Gml.Launcher.Tests;
 
 public class ServiceRuleTests
 {
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
+    internal sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
     {
         public int Calls;
 

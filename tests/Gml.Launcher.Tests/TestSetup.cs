@@ -33,7 +33,7 @@ public sealed class Launcher : IDisposable
         Backend = StandInServer.Build(new StandInOptions(data, Path.Combine(Folder, "state"), 0),
             builder => builder.WebHost.UseTestServer());
         Backend.StartAsync().GetAwaiter().GetResult();
-        Client = new HttpClient(Backend.GetTestServer().CreateHandler());
+        Client = new HttpClient(new Interceptor(this, Backend.GetTestServer().CreateHandler()));
         App.RegisterServices(Client, Folder);
         GlobalVariables.BackendInactive = false;
     }
@@ -43,11 +43,26 @@ public sealed class Launcher : IDisposable
     public WebApplication Backend { get; }
     public HttpClient Client { get; }
 
+    /// <summary>A reply given in place of the stand-in's, or null to let the request through.</summary>
+    public Func<HttpRequestMessage, HttpResponseMessage?>? Intercept { get; set; }
+
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 1000 && !condition(); i++) await Task.Delay(10);
+        Assert.True(condition());
+    }
+
     public void Dispose()
     {
         Client.Dispose();
         Backend.StopAsync().GetAwaiter().GetResult();
         Directory.Delete(Folder, true);
+    }
+
+    private sealed class Interceptor(Launcher launcher, HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+            launcher.Intercept?.Invoke(request) is { } reply ? Task.FromResult(reply) : base.SendAsync(request, token);
     }
 
     private static string FindRoot(string folder) =>

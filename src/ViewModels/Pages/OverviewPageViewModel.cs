@@ -25,6 +25,7 @@ public class OverviewPageViewModel : PageViewModelBase
     private readonly IObservable<Unit> _onClosed;
     private readonly IGmlClientManager _manager;
     private readonly IStorageService _storageService;
+    private readonly ServerQueueService _queueService;
     private readonly GameProcessManager _processManager = new();
     private CancellationTokenSource? _launch;
     private Process? _gameProcess;
@@ -42,6 +43,7 @@ public class OverviewPageViewModel : PageViewModelBase
         var backendChecker = Locator.Current.GetService<IBackendChecker>()
             ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
         BackendIsActive = !backendChecker.IsOffline;
+        _queueService = Locator.Current.GetService<ServerQueueService>() ?? new ServerQueueService();
 
         HomeCommand = ReactiveCommand.Create(() => { ListViewModel.SelectedProfile = null; });
         GoProfileCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(
@@ -102,6 +104,9 @@ public class OverviewPageViewModel : PageViewModelBase
     public ReactiveCommand<Unit, Unit> RemoveCommand { get; }
     public ReactiveCommand<Unit, Unit> CancelQueueCommand { get; }
     internal Task Loading { get; }
+
+    /// <summary>How often the queue is read while the player waits.</summary>
+    internal static TimeSpan QueuePollInterval { get; set; } = TimeSpan.FromSeconds(3);
 
     private async Task LoadProfilesAsync()
     {
@@ -201,6 +206,7 @@ public class OverviewPageViewModel : PageViewModelBase
         await new GameOptionsService().PrepareAsync(directory, settings.LanguageCode, token);
         await new ManagedClientGuardService().PrepareAsync(directory, token);
         await new ManagedMenuService().PrepareAsync(directory, token);
+        await WaitForPlaceAsync(profile, token);
 
         var finished = new TaskCompletionSource();
         try
@@ -218,10 +224,60 @@ public class OverviewPageViewModel : PageViewModelBase
         using var tracking = _processManager.Track(_gameProcess, token);
         using var watch = new GameDisconnectNotificationService().Track(_gameProcess, directory,
             () => ShowError("Error", "Сервер отключил вас от игры"),
-            () => GameSessionCompletionService.CompleteAsync(() => SetLauncherVisible(true), () => Task.CompletedTask)
+            () => GameSessionCompletionService.CompleteAsync(() => SetLauncherVisible(true),
+                    () => _queueService.LeaveAsync(User.AccessToken))
                 .ContinueWith(_ => finished.TrySetResult()));
         SetLauncherVisible(false);
         await finished.Task;
+    }
+
+    /// <summary>
+    /// Joins the queue of the profile's server and waits, with the overlay, until the player is admitted. A failed
+    /// read keeps the overlay and joins again on the next try; cancelling leaves the queue.
+    /// </summary>
+    private async Task WaitForPlaceAsync(ProfileReadDto profile, CancellationToken token)
+    {
+        if (profile.Servers.FirstOrDefault() is not { } server) return;
+        var state = await _queueService.JoinAsync(User.AccessToken, server.Name, token);
+        var rejoin = false;
+        try
+        {
+            while (!state.Admitted)
+            {
+                IsQueueVisible = true;
+                QueuePositionText = "#" + state.Position;
+                QueueStatusText = "Сервер заполнен. Вы в очереди - вход откроется сам, как только освободится место.";
+                QueueLaneText = state.Lane == "priority" ? "Приоритетная очередь" : "Обычная очередь";
+                QueueEtaText = $"Примерное ожидание: {Math.Max(1, (state.EtaSeconds + 59) / 60)} мин";
+                QueueServerText = "Сервер: " + state.Server;
+                QueuePositionWarning = "Если отменить очередь, место в ней будет потеряно.";
+                await Task.Delay(QueuePollInterval, token);
+                try
+                {
+                    state = rejoin
+                        ? await _queueService.JoinAsync(User.AccessToken, server.Name, token)
+                        : await _queueService.GetStateAsync(User.AccessToken, token);
+                    rejoin = false;
+                    QueueConnectionText = null;
+                }
+                catch (Exception exception) when (exception is HttpRequestException or InvalidDataException
+                                                      or OperationCanceledException && !token.IsCancellationRequested)
+                {
+                    rejoin = true;
+                    QueueConnectionText = "Нет связи с очередью. Восстанавливаем соединение…";
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            await _queueService.LeaveAsync(User.AccessToken).ContinueWith(_ => { });
+            throw;
+        }
+        finally
+        {
+            IsQueueVisible = false;
+            QueueConnectionText = null;
+        }
     }
 
     private static void SetLauncherVisible(bool visible) => Dispatcher.UIThread.Post(() =>
