@@ -45,7 +45,9 @@ public partial class App : Application
     {
         var services = Locator.CurrentMutable;
         services.RegisterConstant<IViewLocator>(new AppViewLocator());
-        services.RegisterConstant<IStorageService>(new LocalStorageService(dataFolder ?? LauncherConfig.DataFolder));
+        dataFolder ??= LauncherConfig.DataFolder;
+        services.RegisterConstant<IStorageService>(new LocalStorageService(dataFolder));
+        services.RegisterConstant(new MediaSettingsStore(Path.Combine(dataFolder, "media-settings.json")));
         services.RegisterConstant<ILocalizationService>(new LocalizationService());
         services.RegisterConstant<IGmlClientManager>(new GmlClientManager(LauncherConfig.Host, httpClient));
         services.RegisterConstant<IBackendChecker>(new BackendChecker());

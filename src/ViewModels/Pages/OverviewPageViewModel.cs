@@ -12,6 +12,7 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.ViewModels.Components;
+using Gml.Launcher.Views.Components;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Sentry;
@@ -19,13 +20,14 @@ using Splat;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
-public class OverviewPageViewModel : PageViewModelBase
+public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
 {
     private readonly MainWindowViewModel _mainViewModel;
     private readonly IObservable<Unit> _onClosed;
     private readonly IGmlClientManager _manager;
     private readonly IStorageService _storageService;
     private readonly ServerQueueService _queueService;
+    private readonly MediaAccessService _mediaAccessService;
     private readonly GameProcessManager _processManager = new();
     private CancellationTokenSource? _launch;
     private Process? _gameProcess;
@@ -44,6 +46,9 @@ public class OverviewPageViewModel : PageViewModelBase
             ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
         BackendIsActive = !backendChecker.IsOffline;
         _queueService = Locator.Current.GetService<ServerQueueService>() ?? new ServerQueueService();
+        _mediaAccessService = Locator.Current.GetService<MediaAccessService>() ?? new MediaAccessService();
+        MediaSettings = Locator.Current.GetService<MediaSettingsStore>()
+            ?? throw new ServiceNotFoundException(typeof(MediaSettingsStore));
 
         HomeCommand = ReactiveCommand.Create(() => { ListViewModel.SelectedProfile = null; });
         GoProfileCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(
@@ -68,13 +73,13 @@ public class OverviewPageViewModel : PageViewModelBase
             if (ListViewModel.SelectedProfile is not { } profile) return;
             var directory = await GameDirectoryAsync(profile);
             if (Directory.Exists(directory)) Directory.Delete(directory, true);
-            await UpdateModsButtonAsync();
+            await UpdateFromSettingsAsync();
         });
         CancelQueueCommand = ReactiveCommand.Create(() => _processManager.CancelAndStop(_launch, _gameProcess));
         onClosed.Subscribe(_ => _processManager.CancelAndStop(_launch, _gameProcess));
-        this.WhenAnyValue(vm => vm.ListViewModel.SelectedProfile).Subscribe(_ => UpdateModsButtonAsync());
-        HostScreen.Router.CurrentViewModel.Where(page => page == this).Subscribe(_ => UpdateModsButtonAsync());
-        Loading = LoadProfilesAsync();
+        this.WhenAnyValue(vm => vm.ListViewModel.SelectedProfile).Subscribe(_ => UpdateFromSettingsAsync());
+        HostScreen.Router.CurrentViewModel.Where(page => page == this).Subscribe(_ => UpdateFromSettingsAsync());
+        Loading = LoadAsync();
     }
 
     public ILauncherUser User { get; }
@@ -86,6 +91,10 @@ public class OverviewPageViewModel : PageViewModelBase
     [Reactive] public double LoadingPercentage { get; set; }
     [Reactive] public string? LoadingSpeed { get; set; }
     [Reactive] public bool IsModsButtonVisible { get; set; }
+    [Reactive] public bool IsMediaEnabled { get; set; }
+    public MediaSettingsStore MediaSettings { get; }
+    public string MediaAccountUuid => User.Uuid;
+    [Reactive] public string MediaForbiddenRoot { get; set; } = new SettingsInfo().InstallationFolder;
     [Reactive] public bool IsQueueVisible { get; set; }
     [Reactive] public string? QueuePositionText { get; set; }
     [Reactive] public string? QueueStatusText { get; set; }
@@ -108,7 +117,7 @@ public class OverviewPageViewModel : PageViewModelBase
     /// <summary>How often the queue is read while the player waits.</summary>
     internal static TimeSpan QueuePollInterval { get; set; } = TimeSpan.FromSeconds(3);
 
-    private async Task LoadProfilesAsync()
+    private async Task LoadAsync()
     {
         try
         {
@@ -119,6 +128,32 @@ public class OverviewPageViewModel : PageViewModelBase
             SentrySdk.CaptureException(exception);
             ShowError("Error", "Не удалось загрузить список серверов");
         }
+
+        await UpdateFromSettingsAsync();
+        await RefreshMediaAccessAsync();
+    }
+
+    /// <summary>
+    /// Reads the media access again. Access that is off, or of another epoch than the saved registration, deletes
+    /// the account's recordings; a failed read only counts as not enabled.
+    /// </summary>
+    public async Task<bool> RefreshMediaAccessAsync()
+    {
+        try
+        {
+            var state = await _mediaAccessService.GetStateAsync(User.AccessToken);
+            MediaSettings.AccessEpoch = state.Epoch;
+            if (MediaSettings.Registration(User.Uuid) is { } registration && (!state.Enabled || registration.Epoch != state.Epoch))
+                MediaOwnedDirectory.Delete(User.Uuid, registration);
+            IsMediaEnabled = state.Enabled;
+        }
+        catch (Exception exception)
+        {
+            SentrySdk.CaptureException(exception);
+            IsMediaEnabled = false;
+        }
+
+        return IsMediaEnabled;
     }
 
     private async Task LogoutAsync()
@@ -133,10 +168,12 @@ public class OverviewPageViewModel : PageViewModelBase
     private async Task<string> GameDirectoryAsync(ProfileReadDto profile) =>
         Path.Combine((await SettingsAsync(_storageService) ?? new SettingsInfo()).InstallationFolder, profile.Name);
 
-    private async Task UpdateModsButtonAsync()
+    private async Task UpdateFromSettingsAsync()
     {
+        var settings = await SettingsAsync(_storageService) ?? new SettingsInfo();
+        MediaForbiddenRoot = settings.InstallationFolder;
         var mods = ListViewModel.SelectedProfile is { } profile
-            ? Path.Combine(await GameDirectoryAsync(profile), "mods")
+            ? Path.Combine(settings.InstallationFolder, profile.Name, "mods")
             : null;
         IsModsButtonVisible = mods is not null && Directory.Exists(mods) && Directory.EnumerateFiles(mods, "*.jar").Any();
     }
@@ -171,7 +208,7 @@ public class OverviewPageViewModel : PageViewModelBase
             _launch = null;
             _gameProcess = null;
             IsProcessing = false;
-            await UpdateModsButtonAsync();
+            await UpdateFromSettingsAsync();
         }
     }
 
@@ -200,7 +237,7 @@ public class OverviewPageViewModel : PageViewModelBase
     {
         var settings = await SettingsAsync(_storageService) ?? new SettingsInfo();
         var files = await DownloadAsync(profile, directory, token);
-        MediaProfilePolicy.ContainsMedia(files.Files.Select(file => file.Path));
+        var media = await PrepareMediaAsync(files, directory, settings);
         Headline = "Подготовка игры";
         Description = profile.DisplayName;
         await new GameOptionsService().PrepareAsync(directory, settings.LanguageCode, token);
@@ -213,7 +250,7 @@ public class OverviewPageViewModel : PageViewModelBase
         {
             _gameProcess = _manager.StartGame(directory, files, User, new GameStartOptions(
                 settings.IsDynamicMemory ? 0 : settings.RamValue, settings.FullScreen, settings.WindowWidth,
-                settings.WindowHeight, []));
+                settings.WindowHeight, media));
         }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
         {
@@ -229,6 +266,25 @@ public class OverviewPageViewModel : PageViewModelBase
                 .ContinueWith(_ => finished.TrySetResult()));
         SetLauncherVisible(false);
         await finished.Task;
+    }
+
+    /// <summary>
+    /// A media profile with access gets the account's recordings folder, registered for the current epoch, as the
+    /// JVM property lorrino.media.folder; without access the media jars are removed from mods.
+    /// </summary>
+    private async Task<List<string>> PrepareMediaAsync(ProfileFilesReadDto files, string directory, SettingsInfo settings)
+    {
+        if (MediaProfilePolicy.ContainsMedia(files.Files.Select(file => file.Path)) && await RefreshMediaAccessAsync())
+        {
+            if (MediaSettings.Registration(User.Uuid)?.Epoch != MediaSettings.AccessEpoch)
+                await MediaSettings.SaveAsync(User.Uuid, MediaSettings.Load(User.Uuid), settings.InstallationFolder);
+            return ["-Dlorrino.media.folder=" + MediaSettings.RecordingsFolder(User.Uuid, MediaSettings.Load(User.Uuid))];
+        }
+
+        if (MediaProfilePolicy.InstalledMediaExists(directory))
+            foreach (var jar in new[] { MediaProfilePolicy.Flashback, MediaProfilePolicy.Addon, MediaProfilePolicy.Companion })
+                File.Delete(Path.Combine(directory, "mods", jar));
+        return [];
     }
 
     /// <summary>
