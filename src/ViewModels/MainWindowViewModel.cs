@@ -3,13 +3,11 @@ using System.Reactive.Subjects;
 using GamerVII.Notification.Avalonia;
 using Gml.Client;
 using Gml.Client.Interfaces;
-using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
 using Sentry;
-using Splat;
 
 namespace Gml.Launcher.ViewModels;
 
@@ -21,12 +19,9 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 
     public MainWindowViewModel(IStorageService? storageService, IGmlClientManager? manager, IBackendChecker? backendChecker)
     {
-        _storageService = storageService ?? Locator.Current.GetService<IStorageService>()
-            ?? throw new ServiceNotFoundException(typeof(IStorageService));
-        _manager = manager ?? Locator.Current.GetService<IGmlClientManager>()
-            ?? throw new ServiceNotFoundException(typeof(IGmlClientManager));
-        _backendChecker = backendChecker ?? Locator.Current.GetService<IBackendChecker>()
-            ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
+        _storageService = GetService(storageService);
+        _manager = GetService(manager);
+        _backendChecker = GetService(backendChecker);
         Starting = OpenStartPageAsync();
     }
 

@@ -2,11 +2,9 @@ using System.Diagnostics;
 using System.Reactive;
 using System.Windows.Input;
 using Avalonia.Threading;
-using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
 using Sentry;
-using Splat;
 
 namespace Gml.Launcher.ViewModels.Base;
 
@@ -15,8 +13,7 @@ public class PageViewModelBase : ViewModelBase, IRoutableViewModel
     protected PageViewModelBase(IScreen screen, ILocalizationService? localizationService = null)
     {
         HostScreen = screen;
-        LocalizationService = localizationService ?? Locator.Current.GetService<ILocalizationService>()
-            ?? throw new ServiceNotFoundException(typeof(ILocalizationService));
+        LocalizationService = GetService(localizationService);
         GoBackCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.NavigateBack.Execute());
         OpenLinkCommand = ReactiveCommand.Create<string>(OpenLink);
     }

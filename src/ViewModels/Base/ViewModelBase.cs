@@ -1,4 +1,6 @@
+using Gml.Launcher.Core.Exceptions;
 using ReactiveUI;
+using Splat;
 
 [assembly: PropertyChanged.FilterType("Gml.Launcher.ViewModels.")]
 
@@ -11,4 +13,10 @@ public class ViewModelBase : ReactiveObject
     /// bindings and WhenAnyValue.
     /// </summary>
     protected void OnPropertyChanged(string propertyName) => this.RaisePropertyChanged(propertyName);
+
+    /// <summary>
+    /// The given service, else the one registered in Splat; a missing one fails at construction.
+    /// </summary>
+    protected static T GetService<T>(T? given = null) where T : class =>
+        given ?? Locator.Current.GetService<T>() ?? throw new ServiceNotFoundException(typeof(T));
 }

@@ -1,6 +1,5 @@
 using System.Reactive;
 using Gml.Client.Interfaces;
-using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
@@ -24,12 +23,9 @@ public class LoginPageViewModel : PageViewModelBase
     {
         _mainViewModel = mainViewModel;
         _onClosed = onClosed;
-        _manager = Locator.Current.GetService<IGmlClientManager>()
-            ?? throw new ServiceNotFoundException(typeof(IGmlClientManager));
-        _storageService = Locator.Current.GetService<IStorageService>()
-            ?? throw new ServiceNotFoundException(typeof(IStorageService));
-        var backendChecker = Locator.Current.GetService<IBackendChecker>()
-            ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
+        _manager = GetService<IGmlClientManager>();
+        _storageService = GetService<IStorageService>();
+        var backendChecker = GetService<IBackendChecker>();
         _twoFactorStepService = Locator.Current.GetService<LauncherTwoFactorStepService>()
             ?? new LauncherTwoFactorStepService();
         BackendIsActive = !backendChecker.IsOffline;

@@ -38,17 +38,13 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         _mainViewModel = mainViewModel;
         _onClosed = onClosed;
         User = user;
-        _manager = Locator.Current.GetService<IGmlClientManager>()
-            ?? throw new ServiceNotFoundException(typeof(IGmlClientManager));
-        _storageService = Locator.Current.GetService<IStorageService>()
-            ?? throw new ServiceNotFoundException(typeof(IStorageService));
-        var backendChecker = Locator.Current.GetService<IBackendChecker>()
-            ?? throw new ServiceNotFoundException(typeof(IBackendChecker));
+        _manager = GetService<IGmlClientManager>();
+        _storageService = GetService<IStorageService>();
+        var backendChecker = GetService<IBackendChecker>();
         BackendIsActive = !backendChecker.IsOffline;
         _queueService = Locator.Current.GetService<ServerQueueService>() ?? new ServerQueueService();
         _mediaAccessService = Locator.Current.GetService<MediaAccessService>() ?? new MediaAccessService();
-        MediaSettings = Locator.Current.GetService<MediaSettingsStore>()
-            ?? throw new ServiceNotFoundException(typeof(MediaSettingsStore));
+        MediaSettings = GetService<MediaSettingsStore>();
 
         HomeCommand = ReactiveCommand.Create(() => { ListViewModel.SelectedProfile = null; });
         GoProfileCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.Navigate.Execute(

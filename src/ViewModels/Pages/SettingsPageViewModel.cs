@@ -3,13 +3,11 @@ using System.Reactive;
 using System.Reactive.Linq;
 using Avalonia.Threading;
 using Gml.Launcher.Assets.Resources;
-using Gml.Launcher.Core.Exceptions;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.Models;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Splat;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
@@ -24,8 +22,7 @@ public class SettingsPageViewModel : PageViewModelBase
         IStorageService? storageService = null) : base(screen, localizationService)
     {
         MainViewModel = (MainWindowViewModel)screen;
-        _storageService = storageService ?? Locator.Current.GetService<IStorageService>()
-            ?? throw new ServiceNotFoundException(typeof(IStorageService));
+        _storageService = GetService(storageService);
         MaxRamValue = (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         SetRamPresetCommand = ReactiveCommand.Create<string>(gigabytes =>
         {
