@@ -73,8 +73,8 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         });
         CancelQueueCommand = ReactiveCommand.Create(() => _processManager.CancelAndStop(_launch, _gameProcess));
         onClosed.Subscribe(_ => _processManager.CancelAndStop(_launch, _gameProcess));
-        this.WhenAnyValue(vm => vm.ListViewModel.SelectedProfile).Subscribe(_ => UpdateFromSettingsAsync());
-        HostScreen.Router.CurrentViewModel.Where(page => page == this).Subscribe(_ => UpdateFromSettingsAsync());
+        this.WhenAnyValue(vm => vm.ListViewModel.SelectedProfile).Subscribe(profile => { _ = UpdateFromSettingsAsync(); });
+        HostScreen.Router.CurrentViewModel.Where(page => page == this).Subscribe(page => { _ = UpdateFromSettingsAsync(); });
         Loading = LoadAsync();
     }
 
