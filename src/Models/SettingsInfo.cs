@@ -1,4 +1,5 @@
 using Gml.Launcher.Configs;
+using Gml.Launcher.Core.Services;
 
 namespace Gml.Launcher.Models;
 
@@ -16,4 +17,8 @@ public sealed class SettingsInfo
     public int WindowHeight { get; set; } = 720;
     public string InstallationFolder { get; set; } = Path.Combine(LauncherConfig.DataFolder, "Games");
     public string LanguageCode { get; set; } = "ru-RU";
+
+    /// <summary>The kept settings, or the defaults when none are kept.</summary>
+    public static async Task<SettingsInfo> LoadAsync(IStorageService storageService) =>
+        await storageService.GetAsync<SettingsInfo>(StorageKey) ?? new SettingsInfo();
 }

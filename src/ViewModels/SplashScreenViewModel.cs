@@ -20,7 +20,7 @@ public class SplashScreenViewModel : ViewModelBase
     public async Task InitializeAsync(IStorageService storageService, IBackendChecker backendChecker)
     {
         StatusText = "Загружаем настройки…";
-        var settings = await storageService.GetAsync<SettingsInfo>(SettingsInfo.StorageKey) ?? new SettingsInfo();
+        var settings = await SettingsInfo.LoadAsync(storageService);
         Resources.Culture = new CultureInfo(settings.LanguageCode);
         Progress = 30;
         StatusText = "Проверяем соединение с сервером…";

@@ -55,19 +55,21 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         {
             if (ListViewModel.SelectedProfile is { } profile)
                 await HostScreen.Router.Navigate.Execute(new ModsPageViewModel(HostScreen,
-                    Path.Combine(await GameDirectoryAsync(profile), "mods"), LocalizationService));
+                    Path.Combine(GameDirectory(await SettingsInfo.LoadAsync(_storageService), profile), "mods"),
+                    LocalizationService));
         });
         LogoutCommand = ReactiveCommand.CreateFromTask(LogoutAsync);
         PlayCommand = ReactiveCommand.CreateFromTask(() => RunAsync(LaunchAsync));
-        ReinstallCommand = ReactiveCommand.CreateFromTask(() => RunAsync(async (profile, directory, token) =>
+        ReinstallCommand = ReactiveCommand.CreateFromTask(() => RunAsync(async (profile, settings, token) =>
         {
+            var directory = GameDirectory(settings, profile);
             if (Directory.Exists(directory)) Directory.Delete(directory, true);
             await DownloadAsync(profile, directory, token);
         }));
         RemoveCommand = ReactiveCommand.CreateFromTask(async () =>
         {
             if (ListViewModel.SelectedProfile is not { } profile) return;
-            var directory = await GameDirectoryAsync(profile);
+            var directory = GameDirectory(await SettingsInfo.LoadAsync(_storageService), profile);
             if (Directory.Exists(directory)) Directory.Delete(directory, true);
             await UpdateFromSettingsAsync();
         });
@@ -158,18 +160,15 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         HostScreen.Router.NavigateAndReset.Execute(new LoginPageViewModel(_mainViewModel, _onClosed)).Subscribe();
     }
 
-    private static Task<SettingsInfo?> SettingsAsync(IStorageService storageService) =>
-        storageService.GetAsync<SettingsInfo>(SettingsInfo.StorageKey);
-
-    private async Task<string> GameDirectoryAsync(ProfileReadDto profile) =>
-        Path.Combine((await SettingsAsync(_storageService) ?? new SettingsInfo()).InstallationFolder, profile.Name);
+    private static string GameDirectory(SettingsInfo settings, ProfileReadDto profile) =>
+        Path.Combine(settings.InstallationFolder, profile.Name);
 
     private async Task UpdateFromSettingsAsync()
     {
-        var settings = await SettingsAsync(_storageService) ?? new SettingsInfo();
+        var settings = await SettingsInfo.LoadAsync(_storageService);
         MediaForbiddenRoot = settings.InstallationFolder;
         var mods = ListViewModel.SelectedProfile is { } profile
-            ? Path.Combine(settings.InstallationFolder, profile.Name, "mods")
+            ? Path.Combine(GameDirectory(settings, profile), "mods")
             : null;
         IsModsButtonVisible = mods is not null && Directory.Exists(mods) && Directory.EnumerateFiles(mods, "*.jar").Any();
     }
@@ -177,14 +176,14 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
     /// <summary>
     /// Runs one launch step for the selected profile with its cancellation; a failure ends it with a notification.
     /// </summary>
-    private async Task RunAsync(Func<ProfileReadDto, string, CancellationToken, Task> work)
+    private async Task RunAsync(Func<ProfileReadDto, SettingsInfo, CancellationToken, Task> work)
     {
         if (ListViewModel.SelectedProfile is not { } profile) return;
         using var cancellation = _launch = new CancellationTokenSource();
         IsProcessing = true;
         try
         {
-            await work(profile, await GameDirectoryAsync(profile), cancellation.Token);
+            await work(profile, await SettingsInfo.LoadAsync(_storageService), cancellation.Token);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
@@ -229,9 +228,9 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
     /// <summary>
     /// Files, game preparation, then the game: the launcher hides while it runs and comes back when it exits.
     /// </summary>
-    private async Task LaunchAsync(ProfileReadDto profile, string directory, CancellationToken token)
+    private async Task LaunchAsync(ProfileReadDto profile, SettingsInfo settings, CancellationToken token)
     {
-        var settings = await SettingsAsync(_storageService) ?? new SettingsInfo();
+        var directory = GameDirectory(settings, profile);
         var files = await DownloadAsync(profile, directory, token);
         var media = await PrepareMediaAsync(files, directory, settings);
         Headline = "Подготовка игры";

@@ -90,7 +90,7 @@ public class SettingsPageViewModel : PageViewModelBase
 
     private async Task LoadAsync()
     {
-        var settings = await _storageService.GetAsync<SettingsInfo>(SettingsInfo.StorageKey) ?? new SettingsInfo();
+        var settings = await SettingsInfo.LoadAsync(_storageService);
         RamValue = Math.Clamp(settings.RamValue, MinRamValue, MaxRamValue);
         DynamicRamValue = settings.IsDynamicMemory;
         FullScreen = settings.FullScreen;
