@@ -8,5 +8,6 @@ public static class LauncherConfig
     public const string Host = "https://launcher-api.example";
 
     public static string DataFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorriNo");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "LorriNo");
 }

@@ -253,13 +253,13 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         }
 
         Headline = "Игра запущена";
+        SetLauncherVisible(false);
         using var tracking = _processManager.Track(_gameProcess, token);
         using var watch = new GameDisconnectNotificationService().Track(_gameProcess, directory,
             () => ShowError("Error", "Сервер отключил вас от игры"),
             () => GameSessionCompletionService.CompleteAsync(() => SetLauncherVisible(true),
                     () => _queueService.LeaveAsync(User.AccessToken))
                 .ContinueWith(_ => finished.TrySetResult()));
-        SetLauncherVisible(false);
         await finished.Task;
     }
 
