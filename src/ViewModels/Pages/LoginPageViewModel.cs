@@ -4,7 +4,6 @@ using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Splat;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
@@ -26,8 +25,7 @@ public class LoginPageViewModel : PageViewModelBase
         _manager = GetService<IGmlClientManager>();
         _storageService = GetService<IStorageService>();
         var backendChecker = GetService<IBackendChecker>();
-        _twoFactorStepService = Locator.Current.GetService<LauncherTwoFactorStepService>()
-            ?? new LauncherTwoFactorStepService();
+        _twoFactorStepService = GetService<LauncherTwoFactorStepService>();
         BackendIsActive = !backendChecker.IsOffline;
         LoginCommand = ReactiveCommand.CreateFromTask(LoginAsync);
         Verify2FaCommand = ReactiveCommand.CreateFromTask(VerifyTwoFactorAsync);

@@ -16,7 +16,6 @@ using Gml.Launcher.Views.Components;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Sentry;
-using Splat;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
@@ -42,8 +41,8 @@ public class OverviewPageViewModel : PageViewModelBase, IMediaPanelContext
         _storageService = GetService<IStorageService>();
         var backendChecker = GetService<IBackendChecker>();
         BackendIsActive = !backendChecker.IsOffline;
-        _queueService = Locator.Current.GetService<ServerQueueService>() ?? new ServerQueueService();
-        _mediaAccessService = Locator.Current.GetService<MediaAccessService>() ?? new MediaAccessService();
+        _queueService = GetService<ServerQueueService>();
+        _mediaAccessService = GetService<MediaAccessService>();
         MediaSettings = GetService<MediaSettingsStore>();
 
         HomeCommand = ReactiveCommand.Create(() => { ListViewModel.SelectedProfile = null; });
