@@ -28,7 +28,7 @@ public class LaunchTests
     internal static async Task<string[]> GameArgumentsAsync(string gameDirectory)
     {
         var path = Path.Combine(gameDirectory, "launch-arguments.txt");
-        for (var i = 0; i < 1000 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++) await Task.Delay(10);
+        await Launcher.UntilAsync(() => File.Exists(path) && new FileInfo(path).Length > 0);
         return await File.ReadAllLinesAsync(path);
     }
 
