@@ -35,19 +35,15 @@ public class GmlClientManager : IGmlClientManager
 
     public Uri HostUri { get; }
 
-    /// <summary>True when the backend answers its health check; no answer within five seconds is false.</summary>
+    /// <summary>
+    /// True when the backend answers its health check. An unreachable backend throws HttpRequestException, and no
+    /// answer within five seconds throws TaskCanceledException.
+    /// </summary>
     public static async Task<bool> CheckApiAsync(string host)
     {
-        try
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            using var response = await SharedClient.GetAsync(new Uri(new Uri(host), "api/v1/health"), timeout.Token);
-            return response.IsSuccessStatusCode;
-        }
-        catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException)
-        {
-            return false;
-        }
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        using var response = await SharedClient.GetAsync(new Uri(new Uri(host), "api/v1/health"), timeout.Token);
+        return response.IsSuccessStatusCode;
     }
 
     public async Task<PlayerTexturesDto?> GetTexturesByName(string userName)

@@ -3,11 +3,14 @@ using Avalonia.Headless.XUnit;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Gml.Client;
 using Gml.Launcher.Core.Helpers;
+using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.Views.Pages;
 using Gml.Launcher.Views.SplashScreen;
+using Splat;
 
 namespace Gml.Launcher.Tests;
 
@@ -31,6 +34,16 @@ public class StartTests
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Проверка");
         window.Close();
+    }
+
+    [Fact]
+    public async Task AnUnreachableBackendLeavesTheLauncherOffline()
+    {
+        using var launcher = new Launcher();
+        var splash = new SplashScreenViewModel();
+        await splash.InitializeAsync(Locator.Current.GetService<IStorageService>()!,
+            new BackendChecker(new GmlClientManager("https://localhost:1")));
+        Assert.Equal("Сервер недоступен", splash.StatusText);
     }
 
     private class ThingViewModel : ViewModelBase;

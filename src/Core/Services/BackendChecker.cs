@@ -35,23 +35,23 @@ namespace Gml.Launcher.Core.Services
             GlobalVariables.BackendInactive = !(await BackendIsActive());
         }
 
-        public Task<bool> BackendIsActive()
+        public async Task<bool> BackendIsActive()
         {
             try
             {
-                return Gml.Client.GmlClientManager.CheckApiAsync(_manager.HostUri.ToString());
+                return await Gml.Client.GmlClientManager.CheckApiAsync(_manager.HostUri.ToString());
             }
             catch (TaskCanceledException e)
             {
                 SentrySdk.CaptureException(e);
                 Console.WriteLine(e);
-                return Task.FromResult(false);
+                return false;
             }
             catch (System.Net.Http.HttpRequestException e)
             {
                 SentrySdk.CaptureException(e);
                 Console.WriteLine(e);
-                return Task.FromResult(false);
+                return false;
             }
             
         }
