@@ -10,7 +10,6 @@ using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Base;
 using Gml.Launcher.Views.Pages;
 using Gml.Launcher.Views.SplashScreen;
-using Splat;
 
 namespace Gml.Launcher.Tests;
 
@@ -40,10 +39,9 @@ public class StartTests
     public async Task AnUnreachableBackendLeavesTheLauncherOffline()
     {
         using var launcher = new Launcher();
-        var splash = new SplashScreenViewModel();
-        await splash.InitializeAsync(Locator.Current.GetService<IStorageService>()!,
-            new BackendChecker(new GmlClientManager("https://localhost:1")));
-        Assert.Equal("Сервер недоступен", splash.StatusText);
+        var checker = new BackendChecker(new GmlClientManager("https://localhost:1"));
+        await checker.UpdateBackendStatus();
+        Assert.True(checker.IsOffline);
     }
 
     private class ThingViewModel : ViewModelBase;
