@@ -34,7 +34,7 @@ public sealed class MediaPanelView : UserControl
         ZIndex = 5; IsVisible = false;
         var button = new Button
         { Content = "МЕДИА", Foreground = Brushes.White, Background = new SolidColorBrush(Color.Parse("#16191F")), BorderBrush = new SolidColorBrush(Color.Parse("#D9272D")), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(22, 12), FontSize = 15, FontWeight = FontWeight.Bold };
-        button.Click += async (_, _) => await OpenAsync();
+        button.Click += async (_, _) => { button.IsEnabled = false; try { await OpenAsync(); } finally { button.IsEnabled = true; } };
         Content = button; DataContextChanged += (_, _) => Connect();
         AttachedToVisualTree += (_, _) => { Connect(); _timer.Start(); };
         // Unhooks the handler and drops the context, so later ticks and clicks do nothing. Any

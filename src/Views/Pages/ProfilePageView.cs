@@ -9,6 +9,7 @@ using Avalonia.VisualTree;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Launcher.Views.Components;
 using ReactiveUI;
+using Sentry;
 
 namespace Gml.Launcher.Views.Pages;
 
@@ -80,8 +81,10 @@ public partial class ProfilePageView : ReactiveUserControl<ProfilePageViewModel>
 				}
 			}
 		}
-		catch (Exception)
+		catch (Exception exception)
 		{
+			SentrySdk.CaptureException(exception);
+			base.ViewModel?.ShowError("Error", "Не удалось загрузить скин. Попробуйте ещё раз.");
 		}
 	}
 }
