@@ -19,7 +19,7 @@ public partial class ProfilePageView : ReactiveUserControl<ProfilePageViewModel>
 
 	public ProfilePageView()
 	{
-		this.WhenActivated((Action<IDisposable> disposables) =>
+		this.WhenActivated(disposables =>
 		{
 		});
 		AvaloniaXamlLoader.Load(this);
@@ -53,38 +53,38 @@ public partial class ProfilePageView : ReactiveUserControl<ProfilePageViewModel>
 		{
 			// The file picker comes from the hosting window, so do nothing unless a view model is
 			// set and the root is MainWindow.
-			if (base.ViewModel == null || !(this.GetVisualRoot() is MainWindow mainWindow))
+			if (ViewModel == null || this.GetVisualRoot() is not MainWindow mainWindow)
 			{
 				return;
 			}
-			IReadOnlyList<IStorageFile> readOnlyList = await mainWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+			var files = await mainWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
 			{
 				Title = "Выберите скин 64 × 64",
 				AllowMultiple = false,
-				FileTypeFilter = new FilePickerFileType[1]
+				FileTypeFilter = new[]
 				{
 					new FilePickerFileType("PNG-скин")
 					{
-						Patterns = new string[1] { "*.png" },
-						MimeTypes = new string[1] { "image/png" }
+						Patterns = new[] { "*.png" },
+						MimeTypes = new[] { "image/png" }
 					}
 				}
 			});
 			// An empty list means the picker was cancelled.
-			if (readOnlyList.Count == 1)
+			if (files.Count == 1)
 			{
 				// TryGetLocalPath can return null, so fall back to the URI's local path.
-				string text = readOnlyList[0].TryGetLocalPath() ?? readOnlyList[0].Path.LocalPath;
-				if (!string.IsNullOrWhiteSpace(text))
+				var path = files[0].TryGetLocalPath() ?? files[0].Path.LocalPath;
+				if (!string.IsNullOrWhiteSpace(path))
 				{
-					await base.ViewModel.UploadSkinAsync(text);
+					await ViewModel.UploadSkinAsync(path);
 				}
 			}
 		}
 		catch (Exception exception)
 		{
 			SentrySdk.CaptureException(exception);
-			base.ViewModel?.ShowError("Error", "Не удалось загрузить скин. Попробуйте ещё раз.");
+			ViewModel?.ShowError("Error", "Не удалось загрузить скин. Попробуйте ещё раз.");
 		}
 	}
 }
