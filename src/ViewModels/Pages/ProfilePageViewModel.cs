@@ -218,7 +218,7 @@ namespace Gml.Launcher.ViewModels.Pages
             ProfileStatus = fromCache ? "Показаны сохранённые данные" : "Данные аккаунта обновлены";
             LastSyncedText = fromCache
                 ? "из кэша"
-                : "обновлено " + Gml.Launcher.Core.Services.MoscowTimeFormatter.Format(DateTimeOffset.UtcNow, "HH:mm") + " МСК";
+                : "обновлено " + MoscowTimeFormatter.Format(DateTimeOffset.UtcNow, "HH:mm") + " МСК";
             // An empty skin URL leaves the current texture in place rather than clearing it.
             if (!string.IsNullOrWhiteSpace(profile.SkinUrl))
             {
@@ -232,7 +232,7 @@ namespace Gml.Launcher.ViewModels.Pages
             {
                 // The timestamp query makes each call a new URL so a replaced skin is fetched
                 // again instead of served from a cache.
-                var siteSkinUrl = $"{"https://lorrino.example/launcher-skin"}/{Uri.EscapeDataString(LauncherUser.Name)}?v={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+                var siteSkinUrl = $"https://lorrino.example/launcher-skin/{Uri.EscapeDataString(LauncherUser.Name)}?v={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
                 if (await SiteSkinExists(siteSkinUrl))
                 {
                     TextureUrl = siteSkinUrl;
@@ -240,11 +240,11 @@ namespace Gml.Launcher.ViewModels.Pages
                     return;
                 }
 
-                var templar = await _manager.GetTexturesByName(LauncherUser.Name);
+                var textures = await _manager.GetTexturesByName(LauncherUser.Name);
                 // A null result leaves TextureUrl and HasSkin unchanged.
-                if (templar != null)
+                if (textures != null)
                 {
-                    TextureUrl = templar.FullSkinUrl ?? string.Empty;
+                    TextureUrl = textures.FullSkinUrl ?? string.Empty;
                     HasSkin = !string.IsNullOrWhiteSpace(TextureUrl);
                 }
             }
@@ -301,7 +301,7 @@ namespace Gml.Launcher.ViewModels.Pages
         /// </summary>
         private static string FormatBalance(decimal balance)
         {
-            return balance.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
+            return balance.ToString("N2", CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
         }
 
         /// <summary>
@@ -311,17 +311,17 @@ namespace Gml.Launcher.ViewModels.Pages
         private static string FormatPlaytime(int hours)
         {
             if (hours <= 0) return "0 ч";
-            if (hours < 24) return hours.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ч";
+            if (hours < 24) return hours.ToString("N0", CultureInfo.GetCultureInfo("ru-RU")) + " ч";
             var days = hours / 24;
             var rest = hours % 24;
             return rest == 0
-                ? days.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " дн"
+                ? days.ToString("N0", CultureInfo.GetCultureInfo("ru-RU")) + " дн"
                 : $"{days} дн {rest} ч";
         }
 
         private static string FormatDate(string? value)
         {
-            return Gml.Launcher.Core.Services.MoscowTimeFormatter.FormatDate(value);
+            return MoscowTimeFormatter.FormatDate(value);
         }
 
         /// <summary>
@@ -379,15 +379,15 @@ namespace Gml.Launcher.ViewModels.Pages
                     return;
                 }
 
-                var copy = await _manager.GetNews();
+                var response = await _manager.GetNews();
                 // An explicit empty list gets the placeholder item, while a null Data yields an
                 // empty collection with no placeholder.
-                if (copy.Data is { Count: 0 })
+                if (response.Data is { Count: 0 })
                 {
                     News = CreateEmptyNews("NewsEmptyTitle", "NewsEmptyContent");
                     return;
                 }
-                News = new ObservableCollection<NewsReadDto>(copy.Data?.ToList() ?? new List<NewsReadDto>());
+                News = new ObservableCollection<NewsReadDto>(response.Data?.ToList() ?? new List<NewsReadDto>());
             }
             catch (Exception e)
             {
