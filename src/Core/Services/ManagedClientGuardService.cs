@@ -27,6 +27,6 @@ public sealed class ManagedClientGuardService
         // Checked first so a cancelled run keeps the disconnect marker; deleting an absent marker
         // is not an error.
         cancellationToken.ThrowIfCancellationRequested();
-        File.Delete(Path.Combine(gameDirectory, ".hw-server-disconnected"));
+        File.Delete(Path.Combine(gameDirectory, GameDisconnectNotificationService.MarkerName));
     }
 }
