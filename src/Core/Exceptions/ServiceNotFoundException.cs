@@ -8,9 +8,9 @@ public class ServiceNotFoundException : Exception
     /// The base message is left at its default, so callers should read the missing type from the
     /// property.
     /// </summary>
-    public ServiceNotFoundException(Type eType)
+    public ServiceNotFoundException(Type serviceType)
     {
-        NotFoundedService = eType;
+        NotFoundedService = serviceType;
     }
     
     public Type NotFoundedService { get; }

@@ -8,7 +8,7 @@ namespace Gml.Launcher.Core.Services;
 /// Renders previews from skins laid out on a 64-pixel-wide grid scaled by a whole-number factor.
 /// Texture problems surface as InvalidDataException.
 /// </summary>
-public abstract class SkinViewer
+public static class SkinViewer
 {
     public static byte[] GetHead(string skinPath, int size)
     {

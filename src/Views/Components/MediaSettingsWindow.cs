@@ -49,11 +49,11 @@ public sealed class MediaSettingsWindow : Window
     }
     private Button ActionButton(string caption, Func<Task> action)
     {
-        var b = new Button { Content = caption, Foreground = Brushes.White, Background = new SolidColorBrush(Color.Parse("#A91F25")), CornerRadius = new CornerRadius(8), Padding = new Thickness(15, 10) };
+        var button = new Button { Content = caption, Foreground = Brushes.White, Background = new SolidColorBrush(Color.Parse("#A91F25")), CornerRadius = new CornerRadius(8), Padding = new Thickness(15, 10) };
         // The button is disabled for the whole action to block repeat clicks. Any exception
         // becomes the generic message instead of escaping the async handler.
-        b.Click += async (_, _) => { b.IsEnabled = false; try { await action(); } catch { _message.Foreground = new SolidColorBrush(Color.Parse("#F49DA0")); _message.Text = "Не удалось открыть или сохранить папку. Проверьте путь и права доступа."; } finally { b.IsEnabled = true; } };
-        return b;
+        button.Click += async (_, _) => { button.IsEnabled = false; try { await action(); } catch { _message.Foreground = new SolidColorBrush(Color.Parse("#F49DA0")); _message.Text = "Не удалось открыть или сохранить папку. Проверьте путь и права доступа."; } finally { button.IsEnabled = true; } };
+        return button;
     }
     private async Task<bool> AllowedAsync() { if (await _access()) return true; Close(); return false; }
     private async Task BrowseAsync()

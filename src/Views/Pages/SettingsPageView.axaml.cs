@@ -124,12 +124,11 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
     /// </summary>
     private void ShowFolderError()
     {
-        var settingsPageViewModel = ViewModel;
         // With no view model there is no notification manager or localization, so nothing is
         // shown.
-        if (settingsPageViewModel == null) return;
+        if (ViewModel == null) return;
         
-        settingsPageViewModel.MainViewModel.Manager
+        ViewModel.MainViewModel.Manager
             .CreateMessage(true, "#D03E3E", ViewModel.LocalizationService.GetString("Error"), ViewModel.LocalizationService.GetString("InvalidFolder"))
             .Dismiss()
             .WithDelay(TimeSpan.FromSeconds(3))
